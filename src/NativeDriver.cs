@@ -381,10 +381,10 @@ namespace Garverex.Data.GarverexClient
 			// 300 gives a precision of 44, while ColumnLength keeps 300.
 			col.Precision	= (byte) nSize;
 			col.Scale		= (byte) sScale;
-			Enums.ColumnFlags flags = 0;
+			ColumnFlags flags = 0;
 			// if not SQL_NULLABLE or SQL_NULLABLE_UNKNOWN set not null flag
 			if(sNullable != SQL_NULLABLE)
-                flags |= Enums.ColumnFlags.NOT_NULL;
+                flags |= ColumnFlags.NOT_NULL;
 			col.Flags		= flags;
 
 			return col;
@@ -1190,10 +1190,11 @@ namespace Garverex.Data.GarverexClient
                 sRet = SQLExecute(hStmt);
                 switch (sRet)
                 {
-                    // SQL_NO_DATA counts as success here, for statements that affect no rows.
-                    // Every other code, SQL_SUCCESS_WITH_INFO included, is traced and thrown as
-                    // 2021.
+                    // SQL_NO_DATA counts as success here, for statements that affect no rows, and
+                    // so does SQL_SUCCESS_WITH_INFO, for statements that succeed with a notice.
+                    // Every other code is traced and thrown as 2021.
                     case SQL_SUCCESS:
+                    case SQL_SUCCESS_WITH_INFO:
                     case SQL_NO_DATA:
                         szTmp = string.Format("NativeDriver::SendQuery - executed statement 0x{0:X}", (ulong)hStmt);
                         WriteTraceln(szTmp);
@@ -1350,15 +1351,15 @@ namespace Garverex.Data.GarverexClient
 			}
 			else if(Parameter.GarverexDbType == GarverexDbType.Timestamp || Parameter.GarverexDbType == GarverexDbType.Datetime)
 			{
-				// Timestamp and Datetime are bound with the same type code as Date, but with a
-				// count of 6 instead of 16.
+				// Timestamp and Datetime are bound with the TIMESTAMP type code and its 16-byte
+				// struct, so the time of day is kept.
 				if(Parameter.Value is System.DateTime)
 				{
 					result = true;
-					int count = 6;
+					int count = 16;
 					// rebind statement but not when executing same statement with only different parameters
 					if(Parameter.bRebindNeeded)
-						sRet = BindParameter(hStmt, sParam, SQL_PARAM_INPUT, 9, 9,
+						sRet = BindParameter(hStmt, sParam, SQL_PARAM_INPUT, 11, 11,
 							Parameter.pVoid, count, out count);
 				}
 			}
@@ -1472,9 +1473,9 @@ namespace Garverex.Data.GarverexClient
                 mutex.ReleaseMutex();
             }
 
-            // Only SQL_SUCCESS is accepted for a prepared execution. SQL_NO_DATA and
-            // SQL_SUCCESS_WITH_INFO throw 2031, unlike SendQuery.
-            if (sRet != SQL_SUCCESS)
+            // SQL_SUCCESS and SQL_NO_DATA, for statements that affect no rows, are accepted for
+            // a prepared execution. SQL_SUCCESS_WITH_INFO throws 2031, unlike SendQuery.
+            if (sRet != SQL_SUCCESS && sRet != SQL_NO_DATA)
 			{
 				GarverexError error = TraceError("NativeDriver::ExecuteStatement - Failure executing prepared statement (SQLExecute).",
 																								hStmt);

@@ -1,0 +1,12 @@
+namespace Garverex.Data.Types
+{
+	/// <summary>
+	/// A NUMERIC or DECIMAL column's value.
+	/// </summary>
+	public sealed class GarverexDecimal : GarverexValue<decimal>
+	{
+		public GarverexDecimal() : base("DECIMAL")
+		{
+		}
+	}
+}

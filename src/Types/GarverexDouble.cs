@@ -1,0 +1,12 @@
+namespace Garverex.Data.Types
+{
+	/// <summary>
+	/// A FLOAT or DOUBLE column's value.
+	/// </summary>
+	public sealed class GarverexDouble : GarverexValue<double>
+	{
+		public GarverexDouble() : base("DOUBLE")
+		{
+		}
+	}
+}
