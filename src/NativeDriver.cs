@@ -104,7 +104,7 @@ namespace Garverex.Data.GarverexClient
 
 		[DllImport("tcaodbc.dll", EntryPoint="SQLDriverConnect")]
 		public static extern short SQLDriverConnect(System.IntPtr connectionHandle, System.IntPtr hwnd, [In][MarshalAs(UnmanagedType.LPWStr)] string szConnStrIn, 
-			short cbConnStrIn, [Out][MarshalAs(UnmanagedType.LPWStr)] string szConnStrOut, short cbConnStrOutMax, out short pcbConnStrOut, short fDriverCompletion);
+			short cbConnStrIn, [MarshalAs(UnmanagedType.LPWStr)] string szConnStrOut, short cbConnStrOutMax, out short pcbConnStrOut, short fDriverCompletion);
 
 		[DllImport("tcaodbc.dll", EntryPoint="SQLDisconnect")]
 		public static extern short SQLDisconnect(IntPtr connectionHandle);
@@ -676,7 +676,8 @@ namespace Garverex.Data.GarverexClient
                 {
                     // The output connection string is empty with a capacity of 0, so no completed
                     // string is returned. The last argument, 1, is the driver-completion mode, and
-                    // no window handle is given.
+                    // no window handle is given. A driver that reports the string as truncated
+                    // returns SQL_SUCCESS_WITH_INFO, and the connection is made all the same.
                     sRet = SQLDriverConnect(this.hDbc, IntPtr.Zero, szConnStrIn, (short)szConnStrIn.Length,
                                                                                  szConnStrOut, (short)szConnStrOut.Length,
                                                                                  out pcbConnStrOut, 1);
@@ -686,7 +687,7 @@ namespace Garverex.Data.GarverexClient
                     mutex.ReleaseMutex();
                 }
 
-				if(sRet != SQL_SUCCESS)
+				if(sRet != SQL_SUCCESS && sRet != SQL_SUCCESS_WITH_INFO)
 				{
 					GarverexError error = TraceError("NativeDriver::ConnectToServer - Failure connecting to tcACCESS host (SQLDriverConnect).",
 																											IntPtr.Zero);
