@@ -83,7 +83,13 @@ namespace Garverex.Data.GarverexClient
 			state = ConnectionState.Connecting;
 			try
 			{
-				driver = Driver.Create(settings, this);
+				if (settings.Pooling)
+				{
+					driver = GarverexPoolManager.GetConnection(settings);
+					driver.Configure(this);
+				}
+				else
+					driver = Driver.Create(settings, this);
 			}
 			catch (Exception)
 			{
@@ -102,9 +108,13 @@ namespace Garverex.Data.GarverexClient
 			if (state == ConnectionState.Closed)
 				return;
 
-			// The driver disconnects only while the connection is Open, so it goes first.
+			// The driver disconnects only while the connection is Open, so it goes first; the pool
+			// disconnects one that has outlived its Connection Lifetime.
 			Reader = null;
-			driver.Close();
+			if (settings.Pooling)
+				GarverexPoolManager.ReleaseConnection(driver);
+			else
+				driver.Close();
 			driver = null;
 			state = ConnectionState.Closed;
 		}
