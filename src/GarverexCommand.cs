@@ -223,6 +223,37 @@ namespace Garverex.Data.GarverexClient
 		}
 
 		/// <summary>
+		/// Reads the index statistics of a table, as SQLStatistics returns them.
+		/// </summary>
+		/// <param name="fUnique">0 for the unique indexes only, 1 for all of them.</param>
+		public GarverexDataReader GetStatistics(string szOwner, string szTable, short fUnique)
+		{
+			OpenStatement();
+			// A catalog call replaces whatever was prepared on the handle.
+			preparedStatement = null;
+			return ReadNestedRowset(stmtDriver.GetStatistics(hStmt, szOwner, szTable, fUnique));
+		}
+
+		/// <summary>
+		/// Reads the parameters and result columns of a procedure, as SQLProcedureColumns returns them.
+		/// </summary>
+		public GarverexDataReader GetProcedureColumns(string szProcOwner, string szProcName, string szColumnName)
+		{
+			OpenStatement();
+			preparedStatement = null;
+			return ReadNestedRowset(stmtDriver.GetProcedureColumns(hStmt, szProcOwner, szProcName, szColumnName));
+		}
+
+		/// <summary>
+		/// Loads a catalog result and returns a reader over it, ready to Read.
+		/// </summary>
+		internal GarverexDataReader ReadNestedRowset(CommandResult result)
+		{
+			result.Load();
+			return new GarverexDataReader(result, connection);
+		}
+
+		/// <summary>
 		/// Hands the result of the last execution to the reader once.
 		/// </summary>
 		internal CommandResult GetNextResultSet(GarverexDataReader reader)

@@ -1596,10 +1596,9 @@ namespace Garverex.Data.GarverexClient
             mutex.WaitOne();
             try
             {
-                // Lengths here are passed as byte counts of the UTF-16 text, twice the character
-                // count: an owner of "ABC" is passed as 6. The qualifier is an empty string with
-                // length 0.
-                sRet = SQLStatistics(hStmt, "", 0, szOwner, (short)(2 * szOwner.Length), szTable, (short)(2 * szTable.Length), fUnique, 0);
+                // Lengths here are character counts, as for every other string: an owner of "ABC"
+                // is passed as 3. The qualifier is an empty string with length 0.
+                sRet = SQLStatistics(hStmt, "", 0, szOwner, (short)szOwner.Length, szTable, (short)szTable.Length, fUnique, 0);
             }
             finally
             {
@@ -1704,8 +1703,8 @@ namespace Garverex.Data.GarverexClient
             mutex.WaitOne();
             try
             {
-                // Unlike GetStatistics, these lengths are character counts: a procedure name of
-                // "ABC" is passed as 3. The qualifier is an empty string with length 0.
+                // These lengths are character counts: a procedure name of "ABC" is passed as 3.
+                // The qualifier is an empty string with length 0.
                 sRet = SQLProcedureColumns(StatementHandle, "", 0, szProcOwner, (short)szProcOwner.Length, szProcName, (short)szProcName.Length, szColumnName, (short)szColumnName.Length);
             }
             finally

@@ -89,6 +89,13 @@ static void unbind(SQLHANDLE hstmt)
 	pthread_mutex_unlock(&lock);
 }
 
+/* NativeDriver's catalog calls pass an empty string of length 0 where they name nothing, which
+   ODBC spells NULL. */
+static SQLWCHAR *named(SQLWCHAR *name, short cbName)
+{
+	return cbName == 0 ? NULL : name;
+}
+
 SQLRETURN SQLAllocHandle(short type, SQLHANDLE in, SQLHANDLE *out)
 {
 	SQLRETURN r = DM(SQLAllocHandle, type, in, out);
@@ -255,7 +262,8 @@ SQLRETURN SQLError(SQLHANDLE henv, SQLHANDLE hdbc, SQLHANDLE hstmt, char *state,
 SQLRETURN SQLStatistics(SQLHANDLE hstmt, SQLWCHAR *qualifier, short cbQualifier, SQLWCHAR *owner, short cbOwner,
 	SQLWCHAR *table, short cbTable, short unique, short accuracy)
 {
-	return DM(SQLStatisticsW, hstmt, qualifier, cbQualifier, owner, cbOwner, table, cbTable, unique, accuracy);
+	return DM(SQLStatisticsW, hstmt, named(qualifier, cbQualifier), cbQualifier, named(owner, cbOwner), cbOwner, table, cbTable,
+		unique, accuracy);
 }
 
 SQLRETURN SQLTransact(SQLHANDLE henv, SQLHANDLE hdbc, short type)
@@ -266,5 +274,6 @@ SQLRETURN SQLTransact(SQLHANDLE henv, SQLHANDLE hdbc, short type)
 SQLRETURN SQLProcedureColumns(SQLHANDLE hstmt, SQLWCHAR *qualifier, short cbQualifier, SQLWCHAR *owner, short cbOwner,
 	SQLWCHAR *proc, short cbProc, SQLWCHAR *column, short cbColumn)
 {
-	return DM(SQLProcedureColumnsW, hstmt, qualifier, cbQualifier, owner, cbOwner, proc, cbProc, column, cbColumn);
+	return DM(SQLProcedureColumnsW, hstmt, named(qualifier, cbQualifier), cbQualifier, named(owner, cbOwner), cbOwner, proc,
+		cbProc, named(column, cbColumn), cbColumn);
 }
