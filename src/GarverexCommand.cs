@@ -41,10 +41,6 @@ namespace Garverex.Data.GarverexClient
 		/// </summary>
 		internal int UpdateCount;
 
-		public GarverexCommand()
-		{
-		}
-
 		public GarverexCommand(string szCommandText, GarverexConnection connection)
 		{
 			this.szCommandText = szCommandText;

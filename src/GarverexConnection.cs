@@ -21,10 +21,6 @@ namespace Garverex.Data.GarverexClient
 		ConnectionState state = ConnectionState.Closed;
 		internal Driver driver;
 
-		public GarverexConnection()
-		{
-		}
-
 		public GarverexConnection(string szConnectionString)
 		{
 			this.szConnectionString = szConnectionString;

@@ -40,12 +40,10 @@ namespace Garverex.Data.GarverexClient
 			throw new ArgumentException("Isolation level not supported: " + level);
 		}
 
-		public GarverexConnection Connection
-		{
-			get { return connection; }
-		}
-
-		IDbConnection IDbTransaction.Connection
+		/// <summary>
+		/// Gets the connection, or null once the transaction has ended.
+		/// </summary>
+		public IDbConnection Connection
 		{
 			get { return connection; }
 		}
