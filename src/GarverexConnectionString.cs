@@ -17,12 +17,12 @@ namespace Garverex.Data.GarverexClient
 		/// The pairs for the ODBC driver, in the order given, each as it was written.
 		/// </summary>
 		ArrayList odbcPairs = new ArrayList();
-		string szPassword = "";
 
 		public GarverexConnectionString(string szConnectionString)
 		{
 			DataSourceName = "";
 			UserId = "";
+			Password = "";
 			Pooling = true;
 			ConnectionTimeout = 15;
 			MaxPoolSize = 100;
@@ -79,7 +79,7 @@ namespace Garverex.Data.GarverexClient
 					UserId = szValue;
 					break;
 				case "pwd":
-					szPassword = szValue;
+					Password = szValue;
 					break;
 			}
 			odbcPairs.Add(new DictionaryEntry(szKey, szPair));
@@ -103,7 +103,7 @@ namespace Garverex.Data.GarverexClient
 
 		public string DataSourceName { get; private set; }
 		public string UserId { get; private set; }
-		public string Password { get { return szPassword; } }
+		public string Password { get; private set; }
 		public bool Pooling { get; private set; }
 		public int MinPoolSize { get; private set; }
 		public int MaxPoolSize { get; private set; }
