@@ -47,8 +47,8 @@ namespace Garverex.Data.Tests
 		{
 			Db.Table(connection, "prep", "s varchar(40), i integer, sm smallint, d double precision, r real, dt date, t time, ts timestamp");
 			GarverexCommand insert = new GarverexCommand("INSERT INTO prep VALUES (?, ?, ?, ?, ?, ?, ?, ?)", connection);
-			object[] first = { "short", 1, (short)2, 3.5, 4.25m, new DateTime(2024, 1, 2), new TimeSpan(10, 11, 12), new DateTime(2024, 1, 2, 13, 14, 15) };
-			object[] second = { "a much longer string than before", 5, (short)6, 7.5, 8.5m, new DateTime(2025, 3, 4), new TimeSpan(1, 2, 3), new DateTime(2025, 3, 4, 5, 6, 7) };
+			object[] first = { "Größe", 1, (short)2, 3.5, 4.25m, new DateTime(2024, 1, 2), new TimeSpan(10, 11, 12), new DateTime(2024, 1, 2, 13, 14, 15) };
+			object[] second = { "a much longer strïng than before", 5, (short)6, 7.5, 8.5m, new DateTime(2025, 3, 4), new TimeSpan(1, 2, 3), new DateTime(2025, 3, 4, 5, 6, 7) };
 			string[] names = { "s", "i", "sm", "d", "r", "dt", "t", "ts" };
 			for (int i = 0; i < names.Length; i++)
 				insert.Parameters.Add(new GarverexParameter(names[i], first[i]));

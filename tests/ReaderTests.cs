@@ -12,9 +12,9 @@ namespace Garverex.Data.Tests
 		public ReaderTests()
 		{
 			Db.Table(connection, "typed", "i integer, s smallint, b bigint, d double precision, r real, n numeric(10,2), " +
-				"v varchar(20), dt date, t time, ts timestamp, by bytea");
-			Db.Execute(connection, "INSERT INTO typed VALUES (7, 3, 9000000000, 2.5, 1.5, 12.34, 'hello', '2024-05-17', " +
-				"'08:30:15', '2024-05-17 08:30:15', '\\x00ff10'), (NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL)");
+				"v varchar(20), dt date, t time, ts timestamp, by bytea, bo boolean");
+			Db.Execute(connection, "INSERT INTO typed VALUES (7, 3, 9000000000, 2.5, 1.5, 12.34, 'hëllo', '2024-05-17', " +
+				"'08:30:15', '2024-05-17 08:30:15', '\\x00ff10', true), (NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL)");
 		}
 
 		public void Dispose()
@@ -40,17 +40,18 @@ namespace Garverex.Data.Tests
 				Assert.Equal(2.5, reader.GetDouble(3));
 				Assert.Equal(1.5f, reader.GetFloat(4));
 				Assert.Equal(12.34m, reader.GetDecimal(5));
-				Assert.Equal("hello", reader.GetString(6));
+				Assert.Equal("hëllo", reader.GetString(6));
 				Assert.Equal(new DateTime(2024, 5, 17), reader.GetDateTime(7));
 				Assert.Equal(new TimeSpan(8, 30, 15), reader.GetTimeSpan(8));
 				Assert.Equal(new DateTime(2024, 5, 17, 8, 30, 15), reader.GetDateTime(9));
 				Assert.Equal(new byte[] { 0, 255, 16 }, (byte[])reader.GetValue(10));
-				Assert.Equal("hello", reader["v"]);
+				Assert.True(reader.GetBoolean(11));
+				Assert.Equal("hëllo", reader["v"]);
 				Assert.Equal(6, reader.GetOrdinal("V"));
 
 				Assert.True(reader.Read());
-				object[] values = new object[11];
-				Assert.Equal(11, reader.GetValues(values));
+				object[] values = new object[12];
+				Assert.Equal(12, reader.GetValues(values));
 				Assert.All(values, value => Assert.Equal(DBNull.Value, value));
 				Assert.True(reader.IsDBNull(0));
 				Assert.False(reader.Read());
@@ -123,8 +124,8 @@ namespace Garverex.Data.Tests
 			{
 				Assert.True(reader.Read());
 				Assert.Equal(7, reader.GetInt32(0));
-				Assert.Equal("hello", reader.GetString(1));
-				Assert.Equal("hello", reader.GetString(1));
+				Assert.Equal("hëllo", reader.GetString(1));
+				Assert.Equal("hëllo", reader.GetString(1));
 				Assert.True(reader.Read());
 				Assert.True(reader.IsDBNull(1));
 			}
