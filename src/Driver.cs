@@ -31,7 +31,7 @@ namespace Garverex.Data.GarverexClient
 		public abstract void ReadFieldMetadata(IntPtr hStmt, int count, ref GarverexField[] fields);
 		public abstract void ReadParameterMetadata(IntPtr hStmt, int count, ref GarverexField[] fields);
 		public abstract short GetColCount(IntPtr hStmt);
-		public abstract short GetRowCount(IntPtr hStmt);
+		public abstract int GetRowCount(IntPtr hStmt);
 		public abstract short GetParamCount(IntPtr hStmt);
 		public abstract void GetStmtOption(IntPtr hStmt, short sOption, out int nValue);
 		public abstract void SetStmtOption(IntPtr hStmt, short sOption, int nValue);

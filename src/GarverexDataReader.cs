@@ -882,9 +882,8 @@ namespace Garverex.Data.GarverexClient
 					throw;
 				}
 
-				// Only an exact SingleRow stops after the first row; SingleRow combined with other
-				// flags keeps reading.
-				if (Behavior == CommandBehavior.SingleRow)
+				// SingleRow, alone or combined with other flags, stops after the first row.
+				if ((Behavior & CommandBehavior.SingleRow) != 0)
 					canRead = false;
 			}
 			catch (Exception e)
@@ -895,8 +894,10 @@ namespace Garverex.Data.GarverexClient
 			}
 			finally
 			{
-				// The connection returns to Open after every fetch, even when the fetch throws.
-				connection.SetState (System.Data.ConnectionState.Open);
+				// The connection returns to Open after every fetch, even when the fetch throws,
+				// unless a fatal error terminated it.
+				if (connection.State == ConnectionState.Fetching)
+					connection.SetState (System.Data.ConnectionState.Open);
 			}
 
 			return true;

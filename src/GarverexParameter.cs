@@ -15,9 +15,10 @@ namespace Garverex.Data.GarverexClient
 	public sealed unsafe class GarverexParameter : IDbDataParameter
 	{
 		/// <summary>
-		/// The length indicator that NativeDriver.BindParameter passes as out.
+		/// The length indicator that NativeDriver.BindParameter binds. The native driver reads it
+		/// at execute time, so it stays in unmanaged memory for as long as the parameter.
 		/// </summary>
-		internal int nSize;
+		internal int* pnSize = (int*)Marshal.AllocHGlobal(sizeof(int));
 		/// <summary>
 		/// Set when the memory moved or the type changed, so the bound address is stale.
 		/// </summary>
@@ -44,6 +45,7 @@ namespace Garverex.Data.GarverexClient
 		{
 			if (pVoid != null)
 				Marshal.FreeHGlobal((IntPtr)pVoid);
+			Marshal.FreeHGlobal((IntPtr)pnSize);
 		}
 
 		/// <summary>

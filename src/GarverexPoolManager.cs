@@ -18,12 +18,13 @@ internal sealed class GarverexPoolManager
 
 	static private void Initialize() 
 	{
-		pools = new Hashtable();
+		// Only the first of several calls running at once sets the table; the others keep it.
+		System.Threading.Interlocked.CompareExchange(ref pools, new Hashtable(), null);
 	}
 	
 	public static Driver GetConnection(GarverexConnectionString settings) 
 	{
-		// Lazy setup outside any lock, so two first calls running at once can each create a table.
+		// Lazy setup outside any lock; Initialize keeps the table that the first call sets.
 		if (pools == null) 
 			Initialize();
 

@@ -123,7 +123,7 @@ namespace Garverex.Data.GarverexClient
 		public static extern short SQLExecute(IntPtr StatementHandle);
 
 		[DllImport("tcaodbc.dll", EntryPoint="SQLRowCount")]
-		public static extern short SQLRowCount(IntPtr StatementHandle, out Int16 pcrow);
+		public static extern short SQLRowCount(IntPtr StatementHandle, out Int32 pcrow);
 
 		[DllImport("tcaodbc.dll", EntryPoint="SQLNumResultCols")]
 		public static extern short SQLNumResultCols(IntPtr StatementHandle, out Int16 pccol);
@@ -196,7 +196,7 @@ namespace Garverex.Data.GarverexClient
 																	short ibScale,
 																	void* rgbValue,
 																	int cbValueMax, 
-																	out int pcbValue);
+																	int* pcbValue);
 
 		[DllImport("tcaodbc.dll", EntryPoint = "SQLBindParameter")]
 		[return: MarshalAs(UnmanagedType.U2)]
@@ -626,6 +626,8 @@ namespace Garverex.Data.GarverexClient
 				}
 				else
 				{
+					Marshal.FreeHGlobal(pError);
+					Marshal.FreeHGlobal(pErrMsg);
 					WriteTraceln("NativeDriver::GetError - Failure getting error information.");
 					throw new GarverexException("Unable to receive SQL error (Failure while SQLError).", 
 																		2050);
@@ -659,6 +661,9 @@ namespace Garverex.Data.GarverexClient
 				{
 					GarverexError error = TraceError("NativeDriver::ConnectToServer - Failure connecting to tcACCESS host (SQLConnect).",
 																											IntPtr.Zero);
+					// The handles are freed here, since DisConnectFromServer frees them only for an open connection.
+					SQLFreeHandle(SQL_HANDLE_DBC, this.hDbc);
+					SQLFreeHandle(SQL_HANDLE_ENV, this.hEnv);
 					throw new GarverexException("Unable to open connection (SQLConnect failed).", 
 																		2005, error);
 				}
@@ -691,6 +696,9 @@ namespace Garverex.Data.GarverexClient
 				{
 					GarverexError error = TraceError("NativeDriver::ConnectToServer - Failure connecting to tcACCESS host (SQLDriverConnect).",
 																											IntPtr.Zero);
+					// The handles are freed here, since DisConnectFromServer frees them only for an open connection.
+					SQLFreeHandle(SQL_HANDLE_DBC, this.hDbc);
+					SQLFreeHandle(SQL_HANDLE_ENV, this.hEnv);
 					throw new GarverexException("Unable to open connection (SQLDriverConnect failed).", 
 																		2006, error);
 				}
@@ -768,12 +776,14 @@ namespace Garverex.Data.GarverexClient
             }
             if (sRet != SQL_SUCCESS && sRet != SQL_SUCCESS_WITH_INFO && sRet != SQL_NO_DATA)
 			{
-				this.TraceError("NativeDriver::GetNextRow - Failure fetching next data row.", hStmt);
+				GarverexError error = this.TraceError("NativeDriver::GetNextRow - Failure fetching next data row.", hStmt);
+				throw new GarverexException("Unable to fetch next data row (Failure while SQLFetch).",
+																	2022, error);
 			}
 
-			// Only SQL_SUCCESS reports a row. SQL_SUCCESS_WITH_INFO and SQL_NO_DATA both return
-			// false without tracing, and other failures are traced but not thrown.
-			return (sRet == SQL_SUCCESS);
+			// SQL_SUCCESS and SQL_SUCCESS_WITH_INFO report a row, the latter with a warning.
+			// SQL_NO_DATA returns false without tracing, and other failures throw 2022.
+			return (sRet == SQL_SUCCESS || sRet == SQL_SUCCESS_WITH_INFO);
 		}
 
         /// <summary>
@@ -850,22 +860,22 @@ namespace Garverex.Data.GarverexClient
 		/// </summary>
         /// <param name="hStmt">The statement handle to use</param>
 		/// <returns>the number of rows</returns>
-        public override short GetRowCount(IntPtr hStmt)
+        public override int GetRowCount(IntPtr hStmt)
 		{
-			short sCount = 0;
+			int nCount = 0;
             short sRet = SQL_ERROR;
 
             mutex.WaitOne();
             try
             {
-                sRet = SQLRowCount(hStmt, out sCount);
+                sRet = SQLRowCount(hStmt, out nCount);
             }
             finally
             {
                 mutex.ReleaseMutex();
             }
 
-			// The row count is received as a 16-bit short.
+			// The row count is received as a 32-bit integer.
 			if(sRet != SQL_SUCCESS)
 			{
 				GarverexError error = TraceError("NativeDriver::GetRowCount - Failure retrieving row count (SQLRowCount).", hStmt);
@@ -873,8 +883,8 @@ namespace Garverex.Data.GarverexClient
 																	2010, error);
 			}
 
-			WriteTraceln("NativeDriver::GetRowCount - rows in result: " + sCount);
-			return sCount;
+			WriteTraceln("NativeDriver::GetRowCount - rows in result: " + nCount);
+			return nCount;
 		}
 
 		//
@@ -1219,7 +1229,7 @@ namespace Garverex.Data.GarverexClient
 		}
 
 		private unsafe short BindParameter(IntPtr hStmt, short sCol, short bInOut, short nCTyp, short nSqlTyp,
-			void * pParam, int nSize, out int nValue)
+			void * pParam, int nSize, int* pnValue)
 		{
 			short sRet = SQL_ERROR;
 			
@@ -1228,7 +1238,7 @@ namespace Garverex.Data.GarverexClient
             {
                 // This overload passes the buffer size both as the column size and as the buffer
                 // length, with a scale of 0.
-                sRet = SQLBindParameter(hStmt, sCol, bInOut, nCTyp, nSqlTyp, nSize, 0, pParam, nSize, out nValue);
+                sRet = SQLBindParameter(hStmt, sCol, bInOut, nCTyp, nSqlTyp, nSize, 0, pParam, nSize, pnValue);
             }
             finally
             {
@@ -1239,7 +1249,7 @@ namespace Garverex.Data.GarverexClient
 		}
 
 		private unsafe short BindParameter(IntPtr hStmt, short sCol, short bInOut, short nCTyp, short nSqlTyp,
-			void * pParam, short precision, short scale, int nSize, out int nValue)
+			void * pParam, short precision, short scale, int nSize, int* pnValue)
 		{
 			short sRet = SQL_ERROR;
 			
@@ -1248,7 +1258,7 @@ namespace Garverex.Data.GarverexClient
             {
                 // Here the column size and scale come from the caller, separately from the buffer
                 // length.
-                sRet = SQLBindParameter(hStmt, sCol, bInOut, nCTyp, nSqlTyp, precision, scale, pParam, nSize, out nValue);
+                sRet = SQLBindParameter(hStmt, sCol, bInOut, nCTyp, nSqlTyp, precision, scale, pParam, nSize, pnValue);
             }
             finally
             {
@@ -1274,13 +1284,13 @@ namespace Garverex.Data.GarverexClient
 				{
 					result = true;
 					// For strings the length indicator is set to SQL_NTS, which marks the value as
-					// null-terminated. When the parameter is rebound, the native call writes into
-					// this field through its out argument.
-					Parameter.nSize = SQL_NTS;
+					// null-terminated. The native driver reads it at execute time, so it lives in the
+					// parameter's unmanaged memory.
+					*Parameter.pnSize = SQL_NTS;
 					// rebind statement but not when executing same statement with only different parameters
 					if(Parameter.bRebindNeeded)
 						sRet = BindParameter(hStmt, sParam, SQL_PARAM_INPUT, 1, 1,
-							Parameter.pVoid, Parameter.Size, out Parameter.nSize);
+							Parameter.pVoid, Parameter.Size, Parameter.pnSize);
 				}
 			}
 			else if(Parameter.GarverexDbType == GarverexDbType.Int32)
@@ -1292,10 +1302,11 @@ namespace Garverex.Data.GarverexClient
 				{
 					result = true;
 					int count = sizeof(int);
+					*Parameter.pnSize = count;
 					// rebind statement but not when executing same statement with only different parameters
 					if(Parameter.bRebindNeeded)
 						sRet = BindParameter(hStmt, sParam, SQL_PARAM_INPUT, 4, 4,
-							Parameter.pVoid, count, out count);
+							Parameter.pVoid, count, Parameter.pnSize);
 				}
 			}
 			else if(Parameter.GarverexDbType == GarverexDbType.Int16)
@@ -1304,10 +1315,11 @@ namespace Garverex.Data.GarverexClient
 				{
 					result = true;
 					int count = sizeof(Int16);
+					*Parameter.pnSize = count;
 					// rebind statement but not when executing same statement with only different parameters
 					if(Parameter.bRebindNeeded)
 						sRet = BindParameter(hStmt, sParam, SQL_PARAM_INPUT, 5, 5,
-							Parameter.pVoid, count, out count);
+							Parameter.pVoid, count, Parameter.pnSize);
 				}
 			}
 			else if(Parameter.GarverexDbType == GarverexDbType.Double || Parameter.GarverexDbType == GarverexDbType.Float ||
@@ -1320,10 +1332,11 @@ namespace Garverex.Data.GarverexClient
 					// Double, Float and Decimal are all bound with an 8-byte buffer. Precision and
 					// scale are taken from the described field, not from the value.
 					int count = sizeof(double);
+					*Parameter.pnSize = count;
 					// rebind statement but not when executing same statement with only different parameters
 					if(Parameter.bRebindNeeded)
 						sRet = BindParameter(hStmt, sParam, SQL_PARAM_INPUT, 8, 8,
-							Parameter.pVoid, (short)Field.Precision, (short)Field.Scale, count, out count);
+							Parameter.pVoid, (short)Field.Precision, (short)Field.Scale, count, Parameter.pnSize);
 				}
 			}
 			else if(Parameter.GarverexDbType == GarverexDbType.Time)
@@ -1332,10 +1345,11 @@ namespace Garverex.Data.GarverexClient
 				{
 					result = true;
 					int count = 6;
+					*Parameter.pnSize = count;
 					// rebind statement but not when executing same statement with only different parameters
 					if(Parameter.bRebindNeeded)
 						sRet = BindParameter(hStmt, sParam, SQL_PARAM_INPUT, 10, 10,
-							Parameter.pVoid, count, out count);
+							Parameter.pVoid, count, Parameter.pnSize);
 				}
 			}
 			else if(Parameter.GarverexDbType == GarverexDbType.Date)
@@ -1344,10 +1358,11 @@ namespace Garverex.Data.GarverexClient
 				{
 					result = true;
 					int count = 16;
+					*Parameter.pnSize = count;
 					// rebind statement but not when executing same statement with only different parameters
 					if(Parameter.bRebindNeeded)
 						sRet = BindParameter(hStmt, sParam, SQL_PARAM_INPUT, 9, 9,
-							Parameter.pVoid, count, out count);
+							Parameter.pVoid, count, Parameter.pnSize);
 				}
 			}
 			else if(Parameter.GarverexDbType == GarverexDbType.Timestamp || Parameter.GarverexDbType == GarverexDbType.Datetime)
@@ -1358,10 +1373,11 @@ namespace Garverex.Data.GarverexClient
 				{
 					result = true;
 					int count = 16;
+					*Parameter.pnSize = count;
 					// rebind statement but not when executing same statement with only different parameters
 					if(Parameter.bRebindNeeded)
 						sRet = BindParameter(hStmt, sParam, SQL_PARAM_INPUT, 11, 11,
-							Parameter.pVoid, count, out count);
+							Parameter.pVoid, count, Parameter.pnSize);
 				}
 			}
 
@@ -1533,6 +1549,8 @@ namespace Garverex.Data.GarverexClient
 					Marshal.FreeHGlobal(pErrMsg);
 					return error;
 				default:
+					Marshal.FreeHGlobal(pError);
+					Marshal.FreeHGlobal(pErrMsg);
 					WriteTraceln("NativeDriver::GetError - Failure getting error information.");
 					throw new GarverexException("Unable to receive SQL error (Failure while SQLError).",
 													2050);
@@ -1577,6 +1595,8 @@ namespace Garverex.Data.GarverexClient
                     Marshal.FreeHGlobal(pErrMsg);
                     return error;
                 default:
+                    Marshal.FreeHGlobal(pError);
+                    Marshal.FreeHGlobal(pErrMsg);
                     WriteTraceln("NativeDriver::GetError - Failure getting error information.");
                     throw new GarverexException("Unable to receive SQL error (Failure while SQLError).",
                                                     2050);

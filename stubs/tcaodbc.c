@@ -4,8 +4,8 @@
  * NativeDriver declares and hands each call on to unixODBC's driver manager (libodbc.so.2), loaded
  * with dlopen since its entry points carry the same names. It adapts only what differs: UTF-16
  * strings go to the W functions, 16- and 32-bit lengths are widened to SQLLEN/SQLULEN and back,
- * bound parameter indicators live here for as long as their binding, and each environment is set
- * to ODBC 3.
+ * bound parameter indicators are widened from the caller's at execute time, and each environment
+ * is set to ODBC 3.
  */
 #include <dlfcn.h>
 #include <pthread.h>
@@ -42,11 +42,13 @@ static void *entry(const char *name)
 	return fn;
 }
 
-/* ODBC reads a bound parameter's indicator at execute time, so each binding keeps one here. */
+/* ODBC reads a bound parameter's indicator at execute time, so each binding keeps the caller's
+   32-bit one and the SQLLEN that the driver manager reads, filled from it at each execute. */
 struct binding
 {
 	SQLHANDLE hstmt;
 	short ipar;
+	int *caller;
 	SQLLEN ind;
 	struct binding *next;
 };
@@ -54,7 +56,7 @@ struct binding
 static struct binding *bindings;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
-static SQLLEN *indicator(SQLHANDLE hstmt, short ipar)
+static SQLLEN *indicator(SQLHANDLE hstmt, short ipar, int *caller)
 {
 	struct binding *b;
 	pthread_mutex_lock(&lock);
@@ -68,6 +70,7 @@ static SQLLEN *indicator(SQLHANDLE hstmt, short ipar)
 		b->next = bindings;
 		bindings = b;
 	}
+	b->caller = caller;
 	pthread_mutex_unlock(&lock);
 	return &b->ind;
 }
@@ -151,14 +154,19 @@ SQLRETURN SQLPrepare(SQLHANDLE hstmt, SQLWCHAR *sql, int cbSql)
 
 SQLRETURN SQLExecute(SQLHANDLE hstmt)
 {
+	pthread_mutex_lock(&lock);
+	for (struct binding *b = bindings; b != NULL; b = b->next)
+		if (b->hstmt == hstmt)
+			b->ind = *b->caller;
+	pthread_mutex_unlock(&lock);
 	return DM(SQLExecute, hstmt);
 }
 
-SQLRETURN SQLRowCount(SQLHANDLE hstmt, short *pcrow)
+SQLRETURN SQLRowCount(SQLHANDLE hstmt, int *pcrow)
 {
 	SQLLEN n = 0;
 	SQLRETURN r = DM(SQLRowCount, hstmt, &n);
-	*pcrow = (short)n;
+	*pcrow = (int)n;
 	return r;
 }
 
@@ -245,12 +253,9 @@ SQLRETURN SQLGetCursorName(SQLHANDLE hstmt, void *cursor, short cbCursorMax, sho
 SQLRETURN SQLBindParameter(SQLHANDLE hstmt, short ipar, short paramType, short cType, short sqlType, int colDef,
 	short scale, void *value, int cbValueMax, int *pcbValue)
 {
-	SQLLEN *ind = indicator(hstmt, ipar);
-	*ind = *pcbValue;
-	SQLRETURN r = DM(SQLBindParameter, hstmt, ipar, paramType, cType, sqlType, (SQLULEN)colDef, scale, value,
+	SQLLEN *ind = indicator(hstmt, ipar, pcbValue);
+	return DM(SQLBindParameter, hstmt, ipar, paramType, cType, sqlType, (SQLULEN)colDef, scale, value,
 		(SQLLEN)cbValueMax, ind);
-	*pcbValue = (int)*ind;
-	return r;
 }
 
 SQLRETURN SQLError(SQLHANDLE henv, SQLHANDLE hdbc, SQLHANDLE hstmt, char *state, int *nativeError, char *msg,

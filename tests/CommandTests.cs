@@ -21,6 +21,8 @@ namespace Garverex.Data.Tests
 			Assert.Equal(2, Db.Execute(connection, "UPDATE nq SET name = 'x' WHERE id > 1"));
 			Assert.Equal(1, Db.Execute(connection, "DELETE FROM nq WHERE id = 1"));
 			Assert.Equal(0, Db.Execute(connection, "DELETE FROM nq WHERE id = 1"));
+			// A count past 16 bits comes back whole.
+			Assert.Equal(40000, Db.Execute(connection, "INSERT INTO nq SELECT i, 'n' FROM generate_series(1, 40000) i"));
 		}
 
 		[Fact]

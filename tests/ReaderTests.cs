@@ -108,6 +108,19 @@ namespace Garverex.Data.Tests
 		}
 
 		[Fact]
+		public void FailedFetchRaisesTheDriversError()
+		{
+			// A cursor that fetches a row at a time meets the division by zero with the third row.
+			using (GarverexConnection cursor = Db.Open(Db.Driver + "UseDeclareFetch=1;Fetch=1;"))
+			using (GarverexDataReader reader = new GarverexCommand("SELECT 1 / (3 - i) FROM generate_series(1, 5) i", cursor).ExecuteReader())
+			{
+				Assert.True(reader.Read());
+				Assert.True(reader.Read());
+				Assert.Equal("22012", Assert.Throws<GarverexException>(() => reader.Read()).Error.Level);
+			}
+		}
+
+		[Fact]
 		public void SingleRowStopsAfterTheFirstRow()
 		{
 			using (GarverexDataReader reader = Select("SELECT * FROM typed", CommandBehavior.SingleRow))
