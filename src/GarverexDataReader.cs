@@ -293,7 +293,7 @@ namespace Garverex.Data.GarverexClient
 			if (dataIndex < 0 || ((dataIndex >= bin.Value.Length) && bin.Value.Length > 0))
 				throw new IndexOutOfRangeException("Invalid field index");
 
-			byte[] data = (byte[])bin.Value;
+			byte[] data = bin.Value;
             
 			// Clips to the bytes left, e.g. 10 bytes from offset 6 with length 8 copies 4.
 			if ((dataIndex + length) > bin.Value.Length)
@@ -331,7 +331,7 @@ namespace Garverex.Data.GarverexClient
 			string data=GetString(i);
             
 			if (buffer == null)
-				return (long)data.Length;
+				return data.Length;
 
 			if (bufferoffset >= buffer.Length || bufferoffset < 0)
 				throw new IndexOutOfRangeException("Invalid buffer index");

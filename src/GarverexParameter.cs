@@ -85,7 +85,7 @@ namespace Garverex.Data.GarverexClient
 			if (pVoid == null || nNeeded > size)
 			{
 				size = Math.Max(size, nNeeded);
-				pVoid = (void*)(pVoid == null ? Marshal.AllocHGlobal(size) : Marshal.ReAllocHGlobal((IntPtr)pVoid, (IntPtr)size));
+				pVoid = (void*)(pVoid == null ? Marshal.AllocHGlobal(size) : Marshal.ReAllocHGlobal((IntPtr)pVoid, size));
 				bRebindNeeded = true;
 			}
 			if (GarverexDbType != storedType)

@@ -33,7 +33,7 @@ return (GarverexCommand)base.Command;
 set
 {
 // A null value is passed through unchanged, so the base command can be cleared.
-base.Command = (IDbCommand)value;
+base.Command = value;
 }
 }
 }

@@ -1336,7 +1336,7 @@ namespace Garverex.Data.GarverexClient
 					// rebind statement but not when executing same statement with only different parameters
 					if(Parameter.bRebindNeeded)
 						sRet = BindParameter(hStmt, sParam, SQL_PARAM_INPUT, 8, 8,
-							Parameter.pVoid, (short)Field.Precision, (short)Field.Scale, count, Parameter.pnSize);
+							Parameter.pVoid, Field.Precision, Field.Scale, count, Parameter.pnSize);
 				}
 			}
 			else if(Parameter.GarverexDbType == GarverexDbType.Time)
