@@ -611,8 +611,7 @@ namespace Garverex.Data.GarverexClient
 				// SQL_NO_DATA is handled like success, so the message may contain no driver text.
 				if(nRet == SQL_SUCCESS || nRet == SQL_NO_DATA)
 				{
-					// The buffers are read as single-byte, null-terminated text.
-					string szSQLSt = new string((sbyte*)szError);
+					// The message is read as single-byte, null-terminated text.
 					string szErr = new string ((sbyte*)szErrMsg);
 					// The "[ODBC Driver]" tag is removed so messages carry only the driver's own
 					// text.
