@@ -32,7 +32,7 @@ namespace Garverex.Data.GarverexClient
 		{
 		}
 
-		public int CharactetSetIndex
+		public int CharacterSetIndex
 		{
 			get { return charSetIndex; }
 			set { charSetIndex = value; }
