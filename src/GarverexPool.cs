@@ -152,8 +152,7 @@ internal sealed class GarverexPool
 			DateTime now = DateTime.Now;
 			// Timestamp format is hh:mm:ss:fff, e.g. 09:05:03:042.
 			string szTime = string.Format("{0:00}:{1:00}:{2:00}:{3:000}", now.Hour, now.Minute, now.Second, now.Millisecond);
-			string szmsg = string.Format("{0} {1}", szTime, szMsg);
-			Trace.WriteLine(szmsg);
+			Trace.WriteLine(string.Format("{0} {1}", szTime, szMsg));
 			Trace.Flush();
 		}
 	}
